@@ -97,7 +97,8 @@ public class RazorTemplateRenderer : ITemplateRenderer
                 // after storing however often it is read.
                 var cacheOptions = new MemoryCacheEntryOptions
                 {
-                    AbsoluteExpirationRelativeToNow = TimeSpan.FromMinutes(_options.TemplateCacheExpirationMinutes)
+                    AbsoluteExpirationRelativeToNow = TimeSpan.FromMinutes(_options.TemplateCacheExpirationMinutes),
+                    Size = 1 // Count each template as 1 unit
                 };
 
                 _cache.Set(cacheKey, templateContent, cacheOptions);
