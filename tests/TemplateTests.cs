@@ -59,17 +59,26 @@ public class TemplateTests
         await Assert.ThrowsAsync<FileNotFoundException>(() => renderer.RenderAsync("Missing", new WelcomeModel()));
     }
 
-    [Fact]
-    public async Task RenderAsync_takes_the_second_render_from_the_cache()
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task RenderAsync_takes_the_second_render_from_the_cache_unless_it_is_off(bool defaults)
     {
         using var host = new MailHost();
         host.Template("Welcome", Body);
-        using var services = host.Build();
+        using var services = defaults ? host.Build() : host.Build(("Sanquhar:EnableTemplateCache", "false"));
         var renderer = services.GetRequiredService<ITemplateRenderer>();
 
         Assert.Equal("<h1>Hello Ada</h1>", await renderer.RenderAsync("Welcome", new WelcomeModel { Name = "Ada" }));
         File.Delete(Path.Combine(host.TemplatePath, "Welcome.cshtml"));
-        Assert.Equal("<h1>Hello Bo</h1>", await renderer.RenderAsync("Welcome", new WelcomeModel { Name = "Bo" }));
+        if (defaults)
+        {
+            Assert.Equal("<h1>Hello Bo</h1>", await renderer.RenderAsync("Welcome", new WelcomeModel { Name = "Bo" }));
+        }
+        else
+        {
+            await Assert.ThrowsAsync<FileNotFoundException>(() => renderer.RenderAsync("Welcome", new WelcomeModel()));
+        }
     }
 
     [Fact]
@@ -88,19 +97,6 @@ public class TemplateTests
         Assert.Null(await cache.GetAsync("a"));
         // MemoryCache runs eviction callbacks, which lower the count, on the thread pool.
         Assert.True(SpinWait.SpinUntil(() => cache.GetCacheCount() == 1, 5000));
-    }
-
-    [Fact]
-    public async Task RenderAsync_reads_the_file_each_time_with_the_cache_off()
-    {
-        using var host = new MailHost();
-        host.Template("Welcome", Body);
-        using var services = host.Build(("Sanquhar:EnableTemplateCache", "false"));
-        var renderer = services.GetRequiredService<ITemplateRenderer>();
-
-        await renderer.RenderAsync("Welcome", new WelcomeModel());
-        File.Delete(Path.Combine(host.TemplatePath, "Welcome.cshtml"));
-        await Assert.ThrowsAsync<FileNotFoundException>(() => renderer.RenderAsync("Welcome", new WelcomeModel()));
     }
 
     [Fact]
