@@ -5,7 +5,6 @@ using Lorvivio.Sanquhar.Services;
 using Lorvivio.Sanquhar.Telemetry;
 using Lorvivio.Sanquhar.Validation;
 using Microsoft.Extensions.Caching.Memory;
-using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
 

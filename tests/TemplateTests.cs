@@ -82,7 +82,7 @@ public class TemplateTests
     }
 
     [Fact]
-    public async Task TemplateCacheManager_sets_gets_invalidates_and_counts()
+    public async Task TemplateCacheManager_sets_gets_overwrites_invalidates_and_counts()
     {
         using var host = new MailHost();
         using var services = host.Build();
@@ -93,9 +93,12 @@ public class TemplateTests
         Assert.Equal("one", await cache.GetAsync("a"));
         Assert.Equal(2, cache.GetCacheCount());
 
+        await cache.SetAsync("b", "three");
         await cache.InvalidateAsync("a");
         Assert.Null(await cache.GetAsync("a"));
-        // MemoryCache runs eviction callbacks, which lower the count, on the thread pool.
+        Assert.Equal("three", await cache.GetAsync("b"));
+        // MemoryCache runs eviction callbacks, which lower the count, on the thread pool; the
+        // overwritten key counts once.
         Assert.True(SpinWait.SpinUntil(() => cache.GetCacheCount() == 1, 5000));
     }
 
@@ -110,19 +113,5 @@ public class TemplateTests
         var error = await Assert.ThrowsAnyAsync<Exception>(() =>
             services.GetRequiredService<IMailService>().CreateFromTemplateAsync("Welcome", new WelcomeModel()));
         Assert.IsNotType<FileNotFoundException>(error);
-    }
-
-    [Fact]
-    public async Task TemplateCacheManager_counts_an_overwritten_key_once()
-    {
-        using var host = new MailHost();
-        using var services = host.Build();
-        var cache = services.GetRequiredService<ITemplateCacheManager>();
-
-        await cache.SetAsync("a", "one");
-        await cache.SetAsync("a", "two");
-
-        Assert.Equal("two", await cache.GetAsync("a"));
-        Assert.True(SpinWait.SpinUntil(() => cache.GetCacheCount() == 1, 5000));
     }
 }
