@@ -1,3 +1,4 @@
+using Lorvivio.Sanquhar.Caching;
 using Lorvivio.Sanquhar.Configuration;
 using Lorvivio.Sanquhar.Models;
 using Lorvivio.Sanquhar.Sending;
@@ -133,13 +134,18 @@ public class SendingTests
     }
 
     [Theory]
-    [InlineData("5", 5L)]
-    [InlineData("0", null)]
-    public void AddSanquhar_sizes_the_memory_cache_from_TemplateCacheSizeLimit(string limit, long? expected)
+    [InlineData("1", false)]
+    [InlineData("0", true)]
+    public async Task TemplateCacheSizeLimit_bounds_the_template_cache_and_not_the_shared_one(string limit, bool secondKept)
     {
         using var host = new MailHost();
         using var services = host.Build(("Sanquhar:TemplateCacheSizeLimit", limit));
+        var templates = services.GetRequiredService<ITemplateCacheManager>();
 
-        Assert.Equal(expected, services.GetRequiredService<IOptions<MemoryCacheOptions>>().Value.SizeLimit);
+        await templates.SetAsync("a", "A");
+        await templates.SetAsync("b", "B");
+        services.GetRequiredService<IMemoryCache>().Set("other", "an entry without a size");
+
+        Assert.Equal(secondKept, await templates.GetAsync("b") is not null);
     }
 }

@@ -1,5 +1,5 @@
 /*
- * Stores template strings in the shared IMemoryCache and keeps its own running count of entries,
+ * Stores template strings in the template IMemoryCache and keeps its own running count of entries,
  * because IMemoryCache cannot enumerate them. Writes are serialised by a semaphore. Each entry
  * costs one size unit and registers an eviction callback that decrements the count, so removals,
  * expiries and replacements all lower it. Reads and removals go straight to the cache without

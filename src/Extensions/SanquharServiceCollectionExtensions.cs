@@ -1,12 +1,14 @@
 /*
  * Registers the library in a service collection. It binds the Sanquhar, Sanquhar:Smtp and
- * Sanquhar:Mail configuration sections, sizes the shared memory cache, and builds a singleton
+ * Sanquhar:Mail configuration sections, sizes the template memory cache, and builds a singleton
  * RazorLight engine over the template directory. It then adds the cache manager, renderer,
  * validator, mail service and metrics. The caller's builder callback runs last so it can add the
  * IMailSender implementation; the one-argument overload passes UseSmtp.
  */
+using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
 using Lorvivio.Sanquhar.Caching;
 using Lorvivio.Sanquhar.Configuration;
 using Lorvivio.Sanquhar.Rendering;
@@ -24,6 +26,8 @@ namespace Lorvivio.Sanquhar.Extensions;
 /// </summary>
 public static class SanquharServiceCollectionExtensions
 {
+    private const string TemplateCacheKey = "Sanquhar:Templates";
+
     /// <summary>
     /// Adds Sanquhar email services with configuration from appsettings.json, using SMTP for sending.
     /// </summary>
@@ -61,7 +65,10 @@ public static class SanquharServiceCollectionExtensions
         var options = configuration.GetSection("Sanquhar").Get<SanquharOptions>() ?? new SanquharOptions();
 
         // Core services
-        services.AddMemoryCache(memOptions =>
+        services.AddMemoryCache();
+        // The templates get a cache of their own, so the SizeLimit below doesn't reach the shared
+        // IMemoryCache that other parts of the host write to without a Size.
+        services.Configure<MemoryCacheOptions>(TemplateCacheKey, memOptions =>
         {
             // Setting a SizeLimit makes MemoryCache require a Size on every entry, which
             // TemplateCacheManager sets to 1. With the default of 100 the cache holds 100 units; 0
@@ -70,6 +77,8 @@ public static class SanquharServiceCollectionExtensions
                 ? options.TemplateCacheSizeLimit
                 : null;
         });
+        services.AddKeyedSingleton<IMemoryCache>(TemplateCacheKey, (sp, _) => new MemoryCache(
+            Options.Create(sp.GetRequiredService<IOptionsMonitor<MemoryCacheOptions>>().Get(TemplateCacheKey))));
         
         // Singleton RazorLight engine with caching
         services.AddSingleton<IRazorLightEngine>(sp =>
@@ -90,8 +99,10 @@ public static class SanquharServiceCollectionExtensions
         });
 
         // Singleton, so its semaphore and entry count are shared across all scopes.
-        services.AddSingleton<ITemplateCacheManager, TemplateCacheManager>();
-        services.AddScoped<ITemplateRenderer, RazorTemplateRenderer>();
+        services.AddSingleton<ITemplateCacheManager>(sp => ActivatorUtilities.CreateInstance<TemplateCacheManager>(
+            sp, sp.GetRequiredKeyedService<IMemoryCache>(TemplateCacheKey)));
+        services.AddScoped<ITemplateRenderer>(sp => ActivatorUtilities.CreateInstance<RazorTemplateRenderer>(
+            sp, sp.GetRequiredKeyedService<IMemoryCache>(TemplateCacheKey)));
         services.AddScoped<IEmailValidator, EmailValidator>();
         services.AddScoped<IMailService, MailService>();
 

@@ -41,7 +41,7 @@ public class SmtpHealthCheck : IHealthCheck
             await client.ConnectAsync(
                 _settings.Host,
                 _settings.Port,
-                _settings.EnableSsl,
+                _settings.EnableSsl ? MailKit.Security.SecureSocketOptions.StartTls : MailKit.Security.SecureSocketOptions.None,
                 cancellationToken);
 
             // Both username and password must be non-empty; if either is missing, the probe checks
