@@ -70,8 +70,7 @@ public class TemplateCacheManager : ITemplateCacheManager
                 // Reaching the limit only logs a warning, and only for a new key; the entry is
                 // still written below. For example, with a limit of 100 and 100 counted entries, a
                 // new key logs the warning but overwriting an existing key does not.
-                var existingValue = _cache.TryGetValue(key, out _);
-                if (!existingValue)
+                if (!_cache.TryGetValue(key, out _))
                 {
                     _logger.LogWarning(
                         "Template cache size limit reached ({Limit}). Consider increasing the limit.",
